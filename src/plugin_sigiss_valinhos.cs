@@ -413,27 +413,27 @@ namespace plugins
                 }
             }
 
-            origem.aliq_iss = Funcoes.FunGenericas.calculaAliquota(vlrBase, infor.Servico.Valores.ValorIss).ToString();
+            origem.aliq_iss = calculaAliquota(vlrBase, infor.Servico.Valores.ValorIss).ToString();
             origem.valor_iss = infor.Servico.Valores.ValorIss.ToString();
 
             origem.bc_pis = vlrBase.ToString();
-            origem.aliq_pis = Funcoes.FunGenericas.calculaAliquota(vlrBase, infor.Servico.Valores.ValorPis).ToString();
+            origem.aliq_pis = calculaAliquota(vlrBase, infor.Servico.Valores.ValorPis).ToString();
             origem.valor_pis = infor.Servico.Valores.ValorPis.ToString();
 
             origem.bc_cofins = vlrBase.ToString();
-            origem.aliq_cofins = Funcoes.FunGenericas.calculaAliquota(vlrBase, infor.Servico.Valores.ValorCofins).ToString();
+            origem.aliq_cofins = calculaAliquota(vlrBase, infor.Servico.Valores.ValorCofins).ToString();
             origem.valor_cofins = infor.Servico.Valores.ValorCofins.ToString();
 
             origem.bc_csll = vlrBase.ToString();
-            origem.aliq_csll = Funcoes.FunGenericas.calculaAliquota(vlrBase, infor.Servico.Valores.ValorCsll).ToString();
+            origem.aliq_csll = calculaAliquota(vlrBase, infor.Servico.Valores.ValorCsll).ToString();
             origem.valor_csll = infor.Servico.Valores.ValorCsll.ToString();
 
             origem.bc_irrf = vlrBase.ToString();
-            origem.aliq_irrf = Funcoes.FunGenericas.calculaAliquota(vlrBase, infor.Servico.Valores.ValorIr).ToString();
+            origem.aliq_irrf = calculaAliquota(vlrBase, infor.Servico.Valores.ValorIr).ToString();
             origem.valor_irrf = infor.Servico.Valores.ValorIr.ToString();
 
             origem.bc_inss = vlrBase.ToString();
-            origem.aliq_inss = Funcoes.FunGenericas.calculaAliquota(vlrBase, infor.Servico.Valores.ValorInss).ToString();
+            origem.aliq_inss = calculaAliquota(vlrBase, infor.Servico.Valores.ValorInss).ToString();
             origem.valor_inss = infor.Servico.Valores.ValorInss.ToString();
 
             origem.sistema_gerador = "Beltaro Integrador";
