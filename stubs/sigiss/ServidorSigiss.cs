@@ -101,10 +101,12 @@ namespace sigiss
                 throw new Recusa(404, "caminho desconhecido " + pedido.RawUrl);
             if (post && partes[1] == "login")
                 return Login(corpo);
+            if (partes[1] != "nfes")
+                throw new Recusa(404, "caminho desconhecido " + pedido.RawUrl);
             Prestador prestador;
             if (!tokens.TryGetValue(pedido.Headers["AUTHORIZATION"] ?? "", out prestador))
                 throw new Recusa(401, "token de acesso inválido, faça o login");
-            if (post && partes[1] == "nfes")
+            if (post)
                 return Emite(prestador, corpo);
             if (partes.Length == 6 && partes[2] == "pegaxml" && partes[4] == "serierps")
                 return DECLARACAO + Busca(prestador, "rps", partes[3], "serie_rps", partes[5]).OuterXml;
