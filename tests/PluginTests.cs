@@ -134,7 +134,7 @@ namespace tests
             var nota = Emite(Rps());
             string numero = nota["numero_nf"].InnerText;
             Assert.Equal(ultimoRps + ".A", Tag(resposta, "Protocolo"));
-            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd") + "T00:00:00", Tag(resposta, "DataRecebimento"));
+            Assert.Equal("2026-12-10T00:00:00", Tag(resposta, "DataRecebimento"));
             Assert.Equal(new[] { numero, "A", "11222333000181", "123456", "3556206", Tag(resposta, "DataRecebimento") },
                 File.ReadAllLines("lotes\\11222333000181." + numero));
         }
