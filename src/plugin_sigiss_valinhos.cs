@@ -76,28 +76,28 @@ namespace plugins
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(s);
 
-                XmlNodeList elemList1 = xmlDoc.GetElementsByTagName("data_emissao");
-                XmlNodeList elemList2 = xmlDoc.GetElementsByTagName("serie_rps");
-                XmlNodeList elemList3 = xmlDoc.GetElementsByTagName("rps");
-                XmlNodeList elemList4 = xmlDoc.GetElementsByTagName("numero_nf");
-                XmlNodeList elemList5 = xmlDoc.GetElementsByTagName("cnpj_cpf_prestador");
-                XmlNodeList elemList6 = xmlDoc.GetElementsByTagName("im_prestador");
+                XmlNodeList elemDataEmissao = xmlDoc.GetElementsByTagName("data_emissao");
+                XmlNodeList elemSerieRps = xmlDoc.GetElementsByTagName("serie_rps");
+                XmlNodeList elemRps = xmlDoc.GetElementsByTagName("rps");
+                XmlNodeList elemNumeroNf = xmlDoc.GetElementsByTagName("numero_nf");
+                XmlNodeList elemCnpjPrestador = xmlDoc.GetElementsByTagName("cnpj_cpf_prestador");
+                XmlNodeList elemImPrestador = xmlDoc.GetElementsByTagName("im_prestador");
 
-                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote><DataRecebimento>" + System.Convert.ToDateTime(elemList1[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</DataRecebimento><Protocolo>" + elemList3[0].InnerText + "." + elemList2[0].InnerText + "</Protocolo></EnviarLoteRpsResposta>";
+                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote><DataRecebimento>" + System.Convert.ToDateTime(elemDataEmissao[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</DataRecebimento><Protocolo>" + elemRps[0].InnerText + "." + elemSerieRps[0].InnerText + "</Protocolo></EnviarLoteRpsResposta>";
 
                 // Gravar log das notas
                 if (!Directory.Exists("lotes"))
                     Directory.CreateDirectory("lotes");
 
 
-                string arquivo = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + elemList4[0].InnerText; // CNPJ + Numero da nota
+                string arquivo = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + elemNumeroNf[0].InnerText; // CNPJ + Numero da nota
                 StreamWriter write = new StreamWriter("lotes\\" + arquivo);
-                write.WriteLine(elemList4[0].InnerText); // NumeroNF
-                write.WriteLine(elemList2[0].InnerText); // SerieNF
-                write.WriteLine(elemList5[0].InnerText); // cnpf prestador
-                write.WriteLine(elemList6[0].InnerText); // im_prestador
+                write.WriteLine(elemNumeroNf[0].InnerText); // NumeroNF
+                write.WriteLine(elemSerieRps[0].InnerText); // SerieNF
+                write.WriteLine(elemCnpjPrestador[0].InnerText); // cnpf prestador
+                write.WriteLine(elemImPrestador[0].InnerText); // im_prestador
                 write.WriteLine(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio); // cod_municipio
-                write.WriteLine(System.Convert.ToDateTime(elemList1[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00");  //data nf
+                write.WriteLine(System.Convert.ToDateTime(elemDataEmissao[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00");  //data nf
                 write.Close();
             }
             catch (Exception e)
@@ -135,23 +135,23 @@ namespace plugins
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(resp);
-                XmlNodeList elemList1 = xmlDoc.GetElementsByTagName("numero_nf");
-                XmlNodeList elemList2 = xmlDoc.GetElementsByTagName("data_emissao");
-                XmlNodeList elemList3 = xmlDoc.GetElementsByTagName("codigo");
-                XmlNodeList elemList4 = xmlDoc.GetElementsByTagName("rps");
-                XmlNodeList elemList5 = xmlDoc.GetElementsByTagName("serie_rps");
+                XmlNodeList elemNumeroNf = xmlDoc.GetElementsByTagName("numero_nf");
+                XmlNodeList elemDataEmissao = xmlDoc.GetElementsByTagName("data_emissao");
+                XmlNodeList elemCodigo = xmlDoc.GetElementsByTagName("codigo");
+                XmlNodeList elemRps = xmlDoc.GetElementsByTagName("rps");
+                XmlNodeList elemSerieRps = xmlDoc.GetElementsByTagName("serie_rps");
 
-                if ((elemList1 != null) && (elemList1.Count > 0))
+                if ((elemNumeroNf != null) && (elemNumeroNf.Count > 0))
                 {
                     resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"nfse.xsd\">" +
                         "<Situacao>4</Situacao>" +
                         "<ListaNfse>\n" +
-                        "<CompNfse><Nfse><InfNfse><Numero>" + elemList1[0].InnerText +"</Numero><CodigoVerificacao>" + elemList3[0].InnerText + "</CodigoVerificacao><DataEmissao>" + System.Convert.ToDateTime(elemList2[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</DataEmissao>" +                        
+                        "<CompNfse><Nfse><InfNfse><Numero>" + elemNumeroNf[0].InnerText +"</Numero><CodigoVerificacao>" + elemCodigo[0].InnerText + "</CodigoVerificacao><DataEmissao>" + System.Convert.ToDateTime(elemDataEmissao[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</DataEmissao>" +                        
                         "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico>" +
-                        "<Rps><IdentificacaoRps><Numero>" + elemList4[0].InnerText + "</Numero><Serie>" + elemList5[0].InnerText + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
-                        "<DataEmissao>" + System.Convert.ToDateTime(elemList2[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</DataEmissao> " +
+                        "<Rps><IdentificacaoRps><Numero>" + elemRps[0].InnerText + "</Numero><Serie>" + elemSerieRps[0].InnerText + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
+                        "<DataEmissao>" + System.Convert.ToDateTime(elemDataEmissao[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</DataEmissao> " +
                         "<Status>0</Status></Rps>" +
-                        "<Competencia>" + System.Convert.ToDateTime(elemList2[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</Competencia>" +
+                        "<Competencia>" + System.Convert.ToDateTime(elemDataEmissao[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00</Competencia>" +
                         "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
                 }
             }
@@ -194,19 +194,19 @@ namespace plugins
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(resp);
-                XmlNodeList elemList1 = xmlDoc.GetElementsByTagName("numero_nf", "*");
-                XmlNodeList elemList2 = xmlDoc.GetElementsByTagName("codigo", "*");
-                XmlNodeList elemList3 = xmlDoc.GetElementsByTagName("data_emissao", "*");
-                XmlNodeList elemList4 = xmlDoc.GetElementsByTagName("rps", "*");
-                XmlNodeList elemList5 = xmlDoc.GetElementsByTagName("serie_rps", "*");
+                XmlNodeList elemNumeroNf = xmlDoc.GetElementsByTagName("numero_nf", "*");
+                XmlNodeList elemCodigo = xmlDoc.GetElementsByTagName("codigo", "*");
+                XmlNodeList elemDataEmissao = xmlDoc.GetElementsByTagName("data_emissao", "*");
+                XmlNodeList elemRps = xmlDoc.GetElementsByTagName("rps", "*");
+                XmlNodeList elemSerieRps = xmlDoc.GetElementsByTagName("serie_rps", "*");
 
-                string strVal = FormatDateTime(elemList3[0].InnerText, "dd/MM/yyyy");
+                string dataEmissao = FormatDateTime(elemDataEmissao[0].InnerText, "dd/MM/yyyy");
 
                 resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse><Numero>" +
-                    elemList1[0].InnerText + "</Numero><CodigoVerificacao>" + elemList2[0].InnerText + "</CodigoVerificacao><DataEmissao>" + strVal + "</DataEmissao>" +
-                    "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + elemList4[0].InnerText + "</Numero><Serie>" + elemList5[0].InnerText + "</Serie>" +
-                    "<Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + strVal + "</DataEmissao>" + 
-                    "<Status>1</Status></Rps><Competencia>" + strVal + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>";
+                    elemNumeroNf[0].InnerText + "</Numero><CodigoVerificacao>" + elemCodigo[0].InnerText + "</CodigoVerificacao><DataEmissao>" + dataEmissao + "</DataEmissao>" +
+                    "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + elemRps[0].InnerText + "</Numero><Serie>" + elemSerieRps[0].InnerText + "</Serie>" +
+                    "<Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + dataEmissao + "</DataEmissao>" + 
+                    "<Status>1</Status></Rps><Competencia>" + dataEmissao + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>";
             }
             catch (Exception e)
             {
@@ -241,20 +241,20 @@ namespace plugins
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(resp);
-                XmlNodeList elemList1 = xmlDoc.GetElementsByTagName("numero_nf", "*");
-                XmlNodeList elemList2 = xmlDoc.GetElementsByTagName("codigo", "*");
-                XmlNodeList elemList3 = xmlDoc.GetElementsByTagName("data_emissao", "*");
-                XmlNodeList elemList4 = xmlDoc.GetElementsByTagName("rps", "*");
-                XmlNodeList elemList5 = xmlDoc.GetElementsByTagName("serie_rps", "*");
+                XmlNodeList elemNumeroNf = xmlDoc.GetElementsByTagName("numero_nf", "*");
+                XmlNodeList elemCodigo = xmlDoc.GetElementsByTagName("codigo", "*");
+                XmlNodeList elemDataEmissao = xmlDoc.GetElementsByTagName("data_emissao", "*");
+                XmlNodeList elemRps = xmlDoc.GetElementsByTagName("rps", "*");
+                XmlNodeList elemSerieRps = xmlDoc.GetElementsByTagName("serie_rps", "*");
 
-                string strVal = FormatDateTime(elemList3[0].InnerText, "dd/MM/yyyy");
+                string dataEmissao = FormatDateTime(elemDataEmissao[0].InnerText, "dd/MM/yyyy");
 
                 resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                     "<ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse>" +
-                    "<InfNfse><Numero>" + elemList1[0].InnerText + "</Numero><CodigoVerificacao>" + elemList2[0].InnerText + "</CodigoVerificacao><DataEmissao>" + strVal + "</DataEmissao>" + 
-                    "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + elemList4[0].InnerText + 
-                    "</Numero><Serie>" + elemList5[0].InnerText + "</Serie><Tipo>" + 1 + "</Tipo></IdentificacaoRps><DataEmissao>" + strVal + "</DataEmissao><Status>1</Status></Rps><Competencia>" + 
-                    strVal + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
+                    "<InfNfse><Numero>" + elemNumeroNf[0].InnerText + "</Numero><CodigoVerificacao>" + elemCodigo[0].InnerText + "</CodigoVerificacao><DataEmissao>" + dataEmissao + "</DataEmissao>" + 
+                    "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + elemRps[0].InnerText + 
+                    "</Numero><Serie>" + elemSerieRps[0].InnerText + "</Serie><Tipo>" + 1 + "</Tipo></IdentificacaoRps><DataEmissao>" + dataEmissao + "</DataEmissao><Status>1</Status></Rps><Competencia>" + 
+                    dataEmissao + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
             }
             catch (Exception e)
             {
