@@ -70,8 +70,7 @@ namespace plugins
 
             try
             {
-                string s = resp;
-                s = s.Replace("<?xml version=\"1.0\" encoding=\"iso-8859-1\" standalone=\"yes\"?>", "").Replace("'","").Replace(" ","");
+                string s = resp.Replace("<?xml version=\"1.0\" encoding=\"iso-8859-1\" standalone=\"yes\"?>", "").Replace("'","").Replace(" ","");
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(s);
@@ -114,7 +113,7 @@ namespace plugins
         public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
 			nfsecomum.Log.WriteLine("plugin_sigiss_valinhos BeltaroEnviarLoteRpsSincrono " + VERSAO);
-			resposta = (nfsecomum.Rotinas.OperacaoNaoImplementada("EnviarLoteRps"));
+			resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("EnviarLoteRps");
 		}
 
         public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
@@ -253,7 +252,7 @@ namespace plugins
                     "<ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse>" +
                     "<InfNfse><Numero>" + elemNumeroNf[0].InnerText + "</Numero><CodigoVerificacao>" + elemCodigo[0].InnerText + "</CodigoVerificacao><DataEmissao>" + dataEmissao + "</DataEmissao>" + 
                     "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + elemRps[0].InnerText + 
-                    "</Numero><Serie>" + elemSerieRps[0].InnerText + "</Serie><Tipo>" + 1 + "</Tipo></IdentificacaoRps><DataEmissao>" + dataEmissao + "</DataEmissao><Status>1</Status></Rps><Competencia>" + 
+                    "</Numero><Serie>" + elemSerieRps[0].InnerText + "</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + dataEmissao + "</DataEmissao><Status>1</Status></Rps><Competencia>" + 
                     dataEmissao + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
             }
             catch (Exception e)
@@ -281,10 +280,9 @@ namespace plugins
             try
             {                  
                 string cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-                string ponto = ".";
                 string nota = FormataNumero(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 
-                string arquivo = cnpj + ponto + nota.TrimStart('0');
+                string arquivo = cnpj + "." + nota.TrimStart('0');
 
                 StreamReader ler = new StreamReader("lotes\\" + arquivo);
                 string num_nf = ler.ReadLine();
@@ -323,7 +321,6 @@ namespace plugins
         {
             nfse_sigiss_valinhos.notafiscal origem = new nfse_sigiss_valinhos.notafiscal();
 
-            origem = new notafiscal();
             nfsetipos.tcInfDeclaracaoPrestacaoServico infor = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
 
             decimal vlrBase = infor.Servico.Valores.ValorServicos;
@@ -332,7 +329,6 @@ namespace plugins
             origem.exterior_dest = infor.Tomador.Endereco.Uf != "EX" ? "0" : "1";
             origem.cnpj_cpf_destinatario = infor.Tomador.IdentificacaoTomador.CpfCnpj.Item;
             origem.pessoa_destinatario = infor.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length == 14 ? "J" : "F";
-            origem.ie_destinatario = infor.Tomador.IdentificacaoTomador.CpfCnpj.Item;
             origem.ie_destinatario = envio.ComplementoRps[0].InscricaoEstadualTomador;
 
             if (infor.Tomador.IdentificacaoTomador.InscricaoMunicipal != null)
@@ -344,8 +340,7 @@ namespace plugins
                 origem.im_destinatario = "";
             }
 
-            string codigonbs;
-            codigonbs = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "codigoNBS", infor.Rps.IdentificacaoRps.Numero, infor.Rps.IdentificacaoRps.Serie, infor.Rps.IdentificacaoRps.Tipo);
+            string codigonbs = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "codigoNBS", infor.Rps.IdentificacaoRps.Numero, infor.Rps.IdentificacaoRps.Serie, infor.Rps.IdentificacaoRps.Tipo);
             origem.codigo_nbs = "0";
             if (!string.IsNullOrEmpty(codigonbs))
             {
@@ -374,8 +369,7 @@ namespace plugins
             origem.uf_destinatario = infor.Tomador.Endereco.Uf;
 
 
-            string nomePaisTomador;
-            nomePaisTomador = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "NomePaisTomador", envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero, envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie, envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
+            string nomePaisTomador = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "NomePaisTomador", envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero, envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie, envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
             origem.pais_destinatario = infor.Tomador.Endereco.CodigoPais == 1058 ? "Brasil" : nomePaisTomador;
 
             origem.fone_destinatario = infor.Tomador.Contato.Telefone;
@@ -677,14 +671,12 @@ namespace plugins
         {
             string serieNota = Funcoes.FunGenericas.BuscaComplementosConfigurador(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item, "SerieNFSE").ToUpper();
 
-            string numeroNfse = FormataNumero(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
             string result = "";
 
             string cnpj = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-            string ponto = ".";
             string nota = FormataNumero(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 
-            string arquivo = cnpj + ponto + nota.TrimStart('0');
+            string arquivo = cnpj + "." + nota.TrimStart('0');
 
             try
             {
